@@ -277,7 +277,7 @@ namespace CommonInstallPlugin
                 pCallback.WriteToLog("FTAPlugin: Run Process failed, process info: ", appName, ", exit code:", dwExitCode);
             }
            
-            pCallback.WriteToLog("FTAPlugin: CheckActivationServers.exe output: ");
+            pCallback.WriteToLog("FTAPlugin: CheckActivationServers.exe output: ", GetServerNames());
             if (dwExitCode == 0)
             {
                 pCallback.WriteToLog("dwExitCode == 0");
