@@ -11,15 +11,15 @@ namespace CommonInstallPlugin.Tests
     {
         const string ProductCode = "{11111111-2222-3333-4444-555555555555}";
 
-        static string PostInstall(int minorRevision, params string[] parameters)
+        static string PostInstall(int minorRevision, string disableAutoRenew = null)
         {
             Host host = new Host();
             host.Product.ProductCode = ProductCode;
             host.Product.MajorRevision = 4;
             host.Product.MinorRevision = minorRevision;
-            foreach (string parameter in parameters)
+            if (disableAutoRenew != null)
             {
-                host.Product.Parameters["DisableAutoRenew"] = parameter;
+                host.Product.Parameters["DisableAutoRenew"] = disableAutoRenew;
             }
             return HostRun.Stages(host, "", "PostInstall");
         }

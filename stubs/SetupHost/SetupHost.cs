@@ -104,10 +104,10 @@ namespace SetupHost
 
     static class Program
     {
-        const string Usage =
+        static readonly string Usage =
             "usage: SetupHost.exe [NAME=VALUE]... [--product=CODE] [--revision=MAJOR.MINOR]\n" +
             "                     [--ui=Basic] [--record] [--playback] STAGE...\n" +
-            "stages: " + "Initialize PreConfigureFeatures PreInstall PreRepair PreUninstall PostInstall";
+            "stages: " + string.Join(" ", HostStage.Names);
 
         static int Main(string[] args)
         {
