@@ -16,7 +16,6 @@ namespace CommonInstallPlugin.Tests
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, name);
             File.Copy("/bin/sleep", path);
-            Process.Start("chmod", "+x " + path).WaitForExit();
             return Process.Start(path, "60");
         }
 

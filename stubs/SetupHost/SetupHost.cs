@@ -82,22 +82,19 @@ namespace SetupHost
         public readonly HostProduct Product = new HostProduct();
 
         /// <summary>
-        /// Runs one stage as the setup host does. Returns the plug-in's result, or null when the
-        /// stage threw.
+        /// Runs one stage as the setup host does and prints its result, or the exception it threw.
         /// </summary>
-        public bool? RunStage(string name)
+        public void RunStage(string name)
         {
             Console.WriteLine("stage " + name);
             try
             {
                 bool result = Plugin.PerformRockwellSetupAction(new HostStage(name), Callback, Product);
                 Console.WriteLine("stage " + name + " returned " + result);
-                return result;
             }
             catch (Exception ex)
             {
                 Console.WriteLine("stage " + name + " threw " + ex);
-                return null;
             }
         }
     }
