@@ -312,7 +312,7 @@ namespace CommonInstallPlugin
         public static bool CheckForMsiProductOnBox(IRockwellSetupCallback pCallback, string strProductCode, string strVersion)
         {
             bool bResult = false;
-            StringBuilder VersionBuf = new StringBuilder();
+            StringBuilder VersionBuf = new StringBuilder(100);
 
             try
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
@@ -51,6 +52,29 @@ namespace CommonInstallPlugin.Tests
             using (RegistryKey key = baseKey.OpenSubKey(written.Groups[1].Value))
             {
                 Assert.Null(key.GetValue("AutoRenewalsEnabled"));
+            }
+            File.Delete(products);
+        }
+
+        [Fact]
+        public void PostInstallSurvivesAnInstalledVersionStringLongerThan16Characters()
+        {
+            string products = Path.GetTempFileName();
+            File.WriteAllText(products, ProductCode + " 4.02." + new string('0', 55) + "\n");
+            // A buffer overrun aborts or hangs the process, so the host runs in its own.
+            ProcessStartInfo start = new ProcessStartInfo("mono",
+                "SetupHost.exe DisableAutoRenew=true --product=" + ProductCode + " --revision=4.1 PostInstall");
+            start.UseShellExecute = false;
+            start.RedirectStandardOutput = true;
+            start.EnvironmentVariables["MSI_PRODUCTS"] = products;
+            start.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            using (Process host = Process.Start(start))
+            {
+                if (!host.WaitForExit(30000))
+                {
+                    host.Kill();
+                }
+                Assert.Contains("stage PostInstall returned True", host.StandardOutput.ReadToEnd());
             }
             File.Delete(products);
         }
