@@ -169,6 +169,7 @@ namespace CommonInstallPlugin
         public struct TOKEN_PRIVILEGES
         {
             uint prvct;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 1)]
             LUID_AND_ATTRIBUTES[] privileges;
 
             public uint PrivilegeCount
