@@ -508,7 +508,7 @@ namespace CommonInstallPlugin
                     EnableDisablePrivilege(true, pCallback);
                     bRetVal = !ProcessTermination.KillProcess(processName);
                     EnableDisablePrivilege(false, pCallback);
-                    if(!bRetVal)
+                    if(bRetVal)
                         pCallback.WriteToLog("FTAPlugin: Unable to stop ", processName); 
                 }
                 else
