@@ -369,6 +369,7 @@ namespace CommonInstallPlugin
             if (regKey == null)
             {
                 pCallback.WriteToLog("FTAPlugin: Cannot create Registry key:", regPath);
+                baseKey.Close();
             }
             
             if (regKey != null)
