@@ -119,6 +119,9 @@ namespace CommonInstallPlugin
 
         [DllImport("advapi32.dll", SetLastError = true)]
         public static extern bool LookupPrivilegeValue(string lpSystemName, string lpName, out LUID lpLuid);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        public static extern bool CloseHandle(IntPtr hObject);
         #endregion
 
         #region  TOKEN_PRIVILEGES
@@ -533,10 +536,10 @@ namespace CommonInstallPlugin
         /// </summary>
         public static bool EnableDisablePrivilege(bool EnableDisable, IRockwellSetupCallback pCallback)
         {
+            IntPtr tokenHandle = IntPtr.Zero;
             try
             {
                 // open the process token to enable the privilege of the calling process
-                IntPtr tokenHandle = IntPtr.Zero;
                 Process currProcess = Process.GetCurrentProcess();
                 uint access = (uint)(TokenAccessLevels.Query | TokenAccessLevels.AdjustPrivileges);
                 bool bRet = OpenProcessToken(currProcess.Handle, (TokenAccessLevels)access, out tokenHandle);
@@ -566,6 +569,11 @@ namespace CommonInstallPlugin
             {
                 pCallback.WriteToLog("FTAPlugin: EnableDisablePrivilege failed with exception: ", ex.Message);
                 return false;
+            }
+            finally
+            {
+                if (tokenHandle != IntPtr.Zero)
+                    CloseHandle(tokenHandle);
             }
 
             return true;
