@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Drawing;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
+using System.Runtime.InteropServices;
 
 namespace CommonInstallPlugin
 {
@@ -68,11 +69,18 @@ namespace CommonInstallPlugin
             tbMessage.Text = CommonInstallPlugin.Resources.Resources.IDS_FTA_SERVER_NOTE1;
             tbUpdateGuidMessage.Text = CommonInstallPlugin.Resources.Resources.IDS_FTA_SERVER_NOTE2;
 
-            // Set Image
-            ImageSource img = Imaging.CreateBitmapSourceFromHBitmap(CommonInstallPlugin.Resources.Resources.WarningLarge.GetHbitmap(),
+            // Set Image; the bitmap is copied, so the GDI handle and the resource bitmap are freed.
+            Bitmap warning = CommonInstallPlugin.Resources.Resources.WarningLarge;
+            IntPtr hBitmap = warning.GetHbitmap();
+            ImageSource img = Imaging.CreateBitmapSourceFromHBitmap(hBitmap,
                 IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            DeleteObject(hBitmap);
+            warning.Dispose();
             this.imageIcon.Source = img;
         }
+
+        [DllImport("gdi32.dll")]
+        static extern bool DeleteObject(IntPtr hObject);
 
         private void hlLink_Click(object sender, RoutedEventArgs e)
         {
