@@ -320,7 +320,7 @@ namespace CommonInstallPlugin
 
             try
             {
-                uint uiSize = 100;
+                uint uiSize = (uint)VersionBuf.Capacity;
                 MsiError MyMsiError = MsiError.NotEnoughMemory;
                 MyMsiError = MsiGetProductInfo(strProductCode, "VersionString", VersionBuf, ref uiSize);
                 if (MyMsiError != MsiError.Success || string.IsNullOrEmpty(VersionBuf.ToString()))
