@@ -354,10 +354,7 @@ namespace CommonInstallPlugin
             string valueName = "AutoRenewalsEnabled";
             Boolean bResult = true;
 
-            // 0x80000002 is the Win32 HKEY_LOCAL_MACHINE handle value, the same as
-            // RegistryHive.LocalMachine.
-            int hexValue = unchecked((int)0x80000002);
-            RegistryHive actRootKey = (RegistryHive)hexValue;
+            RegistryHive actRootKey = RegistryHive.LocalMachine;
             // In the 32-bit view on 64-bit Windows, the path lands under WOW6432Node, as 32-bit
             // processes see it.
             RegistryView regView = RegistryView.Registry32;
