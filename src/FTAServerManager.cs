@@ -538,8 +538,8 @@ namespace CommonInstallPlugin
             {
                 // open the process token to enable the privilege of the calling process
                 Process currProcess = Process.GetCurrentProcess();
-                uint access = (uint)(TokenAccessLevels.Query | TokenAccessLevels.AdjustPrivileges);
-                bool bRet = OpenProcessToken(currProcess.Handle, (TokenAccessLevels)access, out tokenHandle);
+                TokenAccessLevels access = TokenAccessLevels.Query | TokenAccessLevels.AdjustPrivileges;
+                bool bRet = OpenProcessToken(currProcess.Handle, access, out tokenHandle);
                 if (!bRet)
                     // unable to adjust the privilege
                     return false;
