@@ -554,9 +554,7 @@ namespace CommonInstallPlugin
                 tokenPrivileges.Privileges[0].LUID = uid;
                 // 2 is SE_PRIVILEGE_ENABLED; 0 clears the enabled flag.
                 tokenPrivileges.Privileges[0].Attributes = (uint)(EnableDisable ? 2 : 0);
-                IntPtr hToken = IntPtr.Zero;
-                IntPtr pHtokenPrevState = IntPtr.Zero;
-                bRet = AdjustTokenPrivileges(tokenHandle, false, ref tokenPrivileges, 256, hToken, pHtokenPrevState);
+                bRet = AdjustTokenPrivileges(tokenHandle, false, ref tokenPrivileges, 256, IntPtr.Zero, IntPtr.Zero);
                 if (!bRet)
                 {
                     return false; // unable to adjust the privilege   
