@@ -321,8 +321,7 @@ namespace CommonInstallPlugin
             try
             {
                 uint uiSize = (uint)VersionBuf.Capacity;
-                MsiError MyMsiError = MsiError.NotEnoughMemory;
-                MyMsiError = MsiGetProductInfo(strProductCode, "VersionString", VersionBuf, ref uiSize);
+                MsiError MyMsiError = MsiGetProductInfo(strProductCode, "VersionString", VersionBuf, ref uiSize);
                 if (MyMsiError != MsiError.Success || string.IsNullOrEmpty(VersionBuf.ToString()))
                 {
                     pCallback.WriteToLog("FTAPlugin: Get installed FTA Version using product code failed with error:",  MyMsiError.ToString());
