@@ -131,19 +131,19 @@ namespace CommonInstallPlugin
         /// </summary>
         public struct LUID
         {
-            uint lp;
-            int hp;
+            uint lowPart;
+            int highPart;
 
             public uint LowPart
             {
-                get { return lp; }
-                set { lp = value; }
+                get { return lowPart; }
+                set { lowPart = value; }
             }
 
             public int HighPart
             {
-                get { return hp; }
-                set { hp = value; }
+                get { return highPart; }
+                set { highPart = value; }
             }
         }
 
@@ -171,14 +171,14 @@ namespace CommonInstallPlugin
         /// </summary>
         public struct TOKEN_PRIVILEGES
         {
-            uint prvct;
+            uint privilegeCount;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 1)]
             LUID_AND_ATTRIBUTES[] privileges;
 
             public uint PrivilegeCount
             {
-                get { return prvct; }
-                set { prvct = value; }
+                get { return privilegeCount; }
+                set { privilegeCount = value; }
             }
 
             public LUID_AND_ATTRIBUTES[] Privileges
