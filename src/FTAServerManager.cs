@@ -220,20 +220,20 @@ namespace CommonInstallPlugin
         public static ObservableCollection<ActivationServer> GetServerList()
         {
             ObservableCollection<ActivationServer> serverList = new ObservableCollection<ActivationServer>();
-            string sourString = sortOutput.ToString();
-            while(sourString.IndexOf("[") >= 0)
+            string sourceString = sortOutput.ToString();
+            while(sourceString.IndexOf("[") >= 0)
             {
                 // Entries are joined with nothing between them, so on each pass '[' sits at index
                 // 0 and firstKetIndex - 1 is the entry length. For example, "[srvA|1][srvB|2]"
                 // gives "srvA|1".
-                int firstBraIndex = sourString.IndexOf("[");
-                int firstKetIndex = sourString.IndexOf("]");
-                string curStr = sourString.Substring(firstBraIndex + 1, firstKetIndex - 1);
+                int firstBraIndex = sourceString.IndexOf("[");
+                int firstKetIndex = sourceString.IndexOf("]");
+                string curStr = sourceString.Substring(firstBraIndex + 1, firstKetIndex - 1);
                 string serverName = curStr.Substring(0, curStr.IndexOf("|"));
                 string serverStatus = curStr.Substring(curStr.IndexOf("|") + 1, 1);
 
-                ActivationServer as2 = new ActivationServer();
-                as2.ServerName = serverName;
+                ActivationServer server = new ActivationServer();
+                server.ServerName = serverName;
 
                 // Codes 1 and 2 map to localized text; any other character is shown as it is.
                 if (serverStatus.CompareTo("1") == 0)
@@ -244,13 +244,13 @@ namespace CommonInstallPlugin
                 {
                     serverStatus = Resources.Resources.IDS_FTA_SERVER_UNRESPONSIVE;
                 }
-                as2.Status = serverStatus;
+                server.Status = serverStatus;
 
-                serverList.Add(as2);
+                serverList.Add(server);
 
                 // Drops the entry and both brackets: 16 chars minus 6 minus 2 leaves the 8 chars
                 // "[srvB|2]".
-                sourString = sourString.Substring(firstKetIndex + 1, sourString.Length - curStr.Length - 2);
+                sourceString = sourceString.Substring(firstKetIndex + 1, sourceString.Length - curStr.Length - 2);
             }
 
             return serverList;
