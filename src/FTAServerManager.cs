@@ -437,21 +437,19 @@ namespace CommonInstallPlugin
                 if (bReadData)
                 {
                     // write entire input stream
-                    StreamWriter sslInput = p.StandardInput;
+                    StreamWriter childInput = p.StandardInput;
                     // write each line from console to stream
                     p.BeginOutputReadLine();
                     string strResults;
-                    int ctLines = 0;
                     do
                     {
                         strResults = System.Console.ReadLine();
                         if (!string.IsNullOrEmpty(strResults))
                         {
-                            ctLines++;
-                            sslInput.WriteLine(strResults);
+                            childInput.WriteLine(strResults);
                         }
                     } while (!string.IsNullOrEmpty(strResults));
-                    sslInput.Close();
+                    childInput.Close();
                 }
 
                 // The parameterless WaitForExit also waits for the asynchronous output events to
